@@ -142,7 +142,6 @@ public class Trader : MonoBehaviour
 public class Game : MonoBehaviour
 {
     // The session's start, which the engine calls once the game object is made.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
     }
